@@ -1,0 +1,8 @@
+namespace CaldeNex.Communication
+{
+    public enum SerialData
+    {
+        Chars = 1,
+        Eof = 2
+    }
+}

@@ -1,0 +1,4 @@
+namespace CaldeNex.Communication
+{
+   public delegate void SerialDataReceivedEventHandler(object sender, SerialDataReceivedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace CaldeNex.Communication
+{
+   public delegate void SerialErrorReceivedEventHandler(object sender, SerialErrorReceivedEventArgs e);
+}
