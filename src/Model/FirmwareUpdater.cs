@@ -9,8 +9,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
-using CaldeNex.DeviceInterface;
-using CaldeNex.Events;
 using CaldeNex.Properties;
 using CaldeNex.Translations;
 
