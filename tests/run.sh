@@ -15,5 +15,7 @@ fi
 
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/libptyioctl.so stubs/ptyioctl.c -ldl
+gcc -shared -fPIC -O2 -o stubs/bin/libsetupapi.so stubs/setupapi.c
 
-LD_PRELOAD="$PWD/stubs/bin/libptyioctl.so" MONO_IOMAP=all dotnet test tests/CaldeNex.Tests
+LD_PRELOAD="$PWD/stubs/bin/libptyioctl.so" LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all \
+    dotnet test tests/CaldeNex.Tests

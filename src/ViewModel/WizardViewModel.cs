@@ -25,6 +25,7 @@ namespace CaldeNex.ViewModel
 
             List<WizardPageViewModelBase> pages = new List<WizardPageViewModelBase>();
             pages.Add(new LanguagePageViewModel(firmwareUpdater, this));
+            pages.Add(new DriverInstallPageViewModel(firmwareUpdater));
             pages.Add(new UpdatePageViewModel(firmwareUpdater));
             _pages = new ReadOnlyCollection<WizardPageViewModelBase>(pages);
 
