@@ -26,7 +26,9 @@ namespace CaldeNex.ViewModel
             List<WizardPageViewModelBase> pages = new List<WizardPageViewModelBase>();
             pages.Add(new LanguagePageViewModel(firmwareUpdater, this));
             pages.Add(new DriverInstallPageViewModel(firmwareUpdater));
+            pages.Add(new VersionCheckPageViewModel(firmwareUpdater));
             pages.Add(new UpdatePageViewModel(firmwareUpdater));
+            pages.Add(new EndPageViewModel(firmwareUpdater));
             _pages = new ReadOnlyCollection<WizardPageViewModelBase>(pages);
 
             CurrentPage = _pages[0];
