@@ -76,6 +76,7 @@ namespace CaldeNex
       public bool InstallDriver(string infFileName)
       {
          this.lastError = string.Empty;
+         this.state = States.Undefined;
 
          if (File.Exists(infFileName))
          {
@@ -106,6 +107,7 @@ namespace CaldeNex
       public bool RemoveDriver()
       {
          this.lastError = string.Empty;
+         this.state = States.Undefined;
 
          string searchText = string.Format("USB\\VID_{0}&PID_{1}", this.vid, this.pid);
          bool result = true;
@@ -175,7 +177,9 @@ namespace CaldeNex
                if (result == false)
                {
                   Console.WriteLine("SetupDiGetDeviceRegistryProperty() failed!");
-                  break;
+                  memberIndex++;
+                  result = true;
+                  continue;
                }
 
                string id = GetAsAutoString(buffer, deviceId.Length);

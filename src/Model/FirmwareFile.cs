@@ -19,7 +19,7 @@ namespace CaldeNex.Model
                 if ((fileInfo.Length > 256) && (fileInfo.Length < 1024 * 1024))
                 {
                     byte[] header = null;
-                    using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                    using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                     {
                         header = reader.ReadBytes(256);
                     }

@@ -262,7 +262,7 @@ namespace CaldeNex.Model
 
         /// <summary>
         /// After "Reset ..." the device re-enumerates, so the port is reopened up to 4 times, 3 s
-        /// apart, for at most about 12 s. If Open throws, the attempts end and the result is false.
+        /// apart, for at most about 12 s. An attempt whose Open throws is followed by the next one.
         /// </summary>
         public bool SendBootResetCommand()
         {
@@ -289,7 +289,14 @@ namespace CaldeNex.Model
                     {
                         _usbSerialPort.Close();
                         System.Threading.Thread.Sleep(3000);
-                        _usbSerialPort.Open();
+                        try
+                        {
+                            _usbSerialPort.Open();
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("Exception: " + ex.Message);
+                        }
                         result = _usbSerialPort.IsOpen;
 
                         if (result)
@@ -503,10 +510,14 @@ namespace CaldeNex.Model
                         if (null != deviceParamKey)
                         {
                             result.Add((string)deviceParamKey.GetValue("PortName"));
+                            deviceParamKey.Close();
                         }
+                        fizzKey.Close();
                     }
+                    deviceKey.Close();
                 }
             }
+            USB.Close();
 
             return result;
         }

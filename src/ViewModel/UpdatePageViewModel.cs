@@ -244,6 +244,8 @@ namespace CaldeNex.ViewModel
 
         private void UpdateFirmware()
         {
+            // Set before the worker starts, so that CanUpdate refuses a second click at once.
+            UpdateState = UpdateStates.InProgress;
             System.Threading.ThreadPool.QueueUserWorkItem(updateFirmwareCallBack);
         }
 
@@ -337,9 +339,9 @@ namespace CaldeNex.ViewModel
                                     break;
                                 }
                             }
-                            // This holds only when the loop ended without a rejected record,
-                            // because on rejection RecordLength still holds the pending record.
-                            if (RecordPointer + RecordLength >= data.Length)
+                            // This holds only when every record was accepted: a rejected record
+                            // leaves RecordPointer at its start.
+                            if (RecordPointer >= data.Length)
                             {
                                 System.Threading.Thread.Sleep(100);
                                 if (device.SendBootResetCommand())

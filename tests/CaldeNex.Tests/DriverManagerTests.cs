@@ -23,10 +23,11 @@ namespace CaldeNex.Tests
         [Fact]
         public void InstallingTheShippedInfMakesTheDriverPresent()
         {
-            Assert.False(_driverManager.CheckDriver());
+            Assert.False(_driverManager.IsDriverInstalled());
 
             Assert.True(_driverManager.InstallDriver(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Quarevik.inf")));
 
+            Assert.True(_driverManager.IsDriverInstalled());
             Assert.True(_driverManager.CheckDriver());
             Assert.True(File.Exists(Path.Combine(_systemRoot, "inf", "oem0.inf")));
         }

@@ -35,7 +35,11 @@ namespace CaldeNex.Tests
                 Packages.Build("Pelravex", "Quarevik", "02.10.05", "28/02/2021", Packages.Hex));
 
             FirmwareInfo info;
-            Assert.True(FirmwareFile.ReadInfo(fileName, out info));
+            // The package may be open elsewhere for reading at the same time.
+            using (File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.True(FirmwareFile.ReadInfo(fileName, out info));
+            }
             Assert.Equal("02.10.05", info.Version);
             Assert.Equal(new DateTime(2021, 2, 28), info.ReleaseDate);
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CaldeNex.Model;
 using CaldeNex.Stubs;
 using Xunit;
@@ -79,7 +81,19 @@ namespace CaldeNex.Tests
                 }
                 byte[] badRecord = Encoding.ASCII.GetBytes(":0400000001020304F0\n");
                 Assert.False(device.SendBootDataRecord(badRecord, 0, badRecord.Length));
+                // After the reset the device re-enumerates: its port is absent for 4 s.
+                Task reenumeration = Task.Run(() =>
+                {
+                    while (standIn.BootMode)
+                    {
+                        Thread.Sleep(10);
+                    }
+                    File.Move(SerialLine.ProgramPort, SerialLine.ProgramPort + ".away");
+                    Thread.Sleep(4000);
+                    File.Move(SerialLine.ProgramPort + ".away", SerialLine.ProgramPort);
+                });
                 Assert.True(device.SendBootResetCommand());
+                reenumeration.Wait();
 
                 Assert.Equal(Packages.Hex.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries), standIn.Records);
                 Assert.False(standIn.BootMode);
