@@ -98,12 +98,13 @@ namespace CaldeNex.ViewModel
 
         private void InstallDriver()
         {
+            // Set before the worker starts, so that the command refuses a second click at once.
+            FirmwareUpdater.Busy = true;
             System.Threading.ThreadPool.QueueUserWorkItem(installDriverCallBack);
         }
 
         private void installDriverCallBack(object obj)
         {
-            FirmwareUpdater.Busy = true;
             InstallProgressVisibility = Visibility.Visible;
             InstallMessage = Translations.Strings.DriverInstallationPage_Msg_InstallationInProgress;
             InstallNote = String.Empty;
