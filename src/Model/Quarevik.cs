@@ -273,7 +273,7 @@ namespace CaldeNex.Model
                 if (_usbSerialPort.IsOpen)
                 {
                     byte[] message = { 0x12 };
-                    string asnwer = string.Empty;
+                    string answer = string.Empty;
 
                     _usbSerialPort.DiscardInBuffer();
                     _usbSerialPort.Write(message, 0, 1);
@@ -281,9 +281,9 @@ namespace CaldeNex.Model
                     do
                     {
                         byte rx = (byte)_usbSerialPort.ReadByte();
-                        asnwer += (char)rx;
+                        answer += (char)rx;
                     }
-                    while (!asnwer.Contains("Reset ..."));
+                    while (!answer.Contains("Reset ..."));
 
                     for (int i = 0; i < 4; i++)
                     {
@@ -489,7 +489,7 @@ namespace CaldeNex.Model
         public static List<string> GetInstalledPortNames()
         {
             string pattern = string.Format("^VID_{0}.PID_{1}", Quarevik.vid, Quarevik.pid);
-            Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
+            Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
 
             List<string> result = new List<string>();
             
@@ -498,13 +498,13 @@ namespace CaldeNex.Model
 
             foreach (string deviceKeyName in USB.GetSubKeyNames())
             {
-                if (_rx.Match(deviceKeyName).Success)
+                if (regex.Match(deviceKeyName).Success)
                 {
                     RegistryKey deviceKey = USB.OpenSubKey(deviceKeyName);
-                    foreach (string fizzKeyName in deviceKey.GetSubKeyNames())
+                    foreach (string instanceKeyName in deviceKey.GetSubKeyNames())
                     {
-                        RegistryKey fizzKey = deviceKey.OpenSubKey(fizzKeyName);
-                        RegistryKey deviceParamKey = fizzKey.OpenSubKey("Device Parameters");
+                        RegistryKey instanceKey = deviceKey.OpenSubKey(instanceKeyName);
+                        RegistryKey deviceParamKey = instanceKey.OpenSubKey("Device Parameters");
                         // Instances without "Device Parameters" have no port assigned and are
                         // skipped.
                         if (null != deviceParamKey)
@@ -512,7 +512,7 @@ namespace CaldeNex.Model
                             result.Add((string)deviceParamKey.GetValue("PortName"));
                             deviceParamKey.Close();
                         }
-                        fizzKey.Close();
+                        instanceKey.Close();
                     }
                     deviceKey.Close();
                 }
@@ -563,17 +563,17 @@ namespace CaldeNex.Model
             }
 
             char[] delimiterChars = { ' ', '\r', '\n' };
-            string[] ss = answer.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = answer.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
 
             string version = null;
             string asDate = null;
 
-            for( int i=0; i < ss.Length; i++)
+            for( int i=0; i < parts.Length; i++)
             {
-                if (ss[i] == "Firmware" && i+2 < ss.Length)
+                if (parts[i] == "Firmware" && i+2 < parts.Length)
                 {
-                    version = ss[i + 1];
-                    asDate = ss[i + 2];
+                    version = parts[i + 1];
+                    asDate = parts[i + 2];
                 }
             }
 
@@ -589,33 +589,33 @@ namespace CaldeNex.Model
                 version = "0" + version;
             }
 
-            if (!FirmwareInfo .IsValidVersion(version))
+            if (!FirmwareInfo.IsValidVersion(version))
             {
                 return false;
             }
 
             delimiterChars = new char [] { '/' };
-            ss = asDate.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
+            parts = asDate.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
 
             // The date is day/month/year. Anything but three parts is rejected.
-            if (ss.Length != 3)
+            if (parts.Length != 3)
             {
                 return false;
             }
 
             int day, month, year;
 
-            if (!int.TryParse(ss[0], out day))
+            if (!int.TryParse(parts[0], out day))
             {
                 return false;
             }
 
-            if (!int.TryParse(ss[1], out month))
+            if (!int.TryParse(parts[1], out month))
             {
                 return false;
             }
 
-            if (!int.TryParse(ss[2], out year))
+            if (!int.TryParse(parts[2], out year))
             {
                 return false;
             }
@@ -629,8 +629,8 @@ namespace CaldeNex.Model
             // An impossible date such as 31/02 throws in the DateTime constructor and gives false.
             try
             {
-                DateTime ReleaseDate = new DateTime(year, month, day);
-                firmwareInfo = new FirmwareInfo("Quarevik", version, ReleaseDate, portName);
+                DateTime releaseDate = new DateTime(year, month, day);
+                firmwareInfo = new FirmwareInfo("Quarevik", version, releaseDate, portName);
             }
             catch (Exception ex)
             {
