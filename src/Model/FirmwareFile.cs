@@ -53,7 +53,7 @@ namespace CaldeNex.Model
             if (inputData != null && ((inputData.Length > 256) && (inputData.Length < 1024 * 1024)))
             {
                 // Decrypting process is done after parsing header, but before reading hex data
-                byte[] encriptedByte = new byte[inputData.Length - 256];
+                byte[] decryptedData = new byte[inputData.Length - 256];
                 if (TryParseHeader(inputData, out firmwareInfo, fileName))
                 {
                     Aes aes = new Aes(keySize, keyBytes);
@@ -71,18 +71,18 @@ namespace CaldeNex.Model
 
                         aes.InvCipher(temp, result);
 
-                        for (i = 0; i < 16 && resultIndex + i < encriptedByte.Length; i++)
-                            encriptedByte[resultIndex + i] = result[i];
+                        for (i = 0; i < 16 && resultIndex + i < decryptedData.Length; i++)
+                            decryptedData[resultIndex + i] = result[i];
 
                         hexIndex += 16;
                         resultIndex += 16;
                     }
 
                     // Extracting hex data
-                    for (i = 0; i < encriptedByte.Length && encriptedByte[i] != 0x00; i++) ;
+                    for (i = 0; i < decryptedData.Length && decryptedData[i] != 0x00; i++) ;
                     hexData = new byte[i];
                     for (i = 0; i < hexData.Length; i++)
-                        hexData[i] = encriptedByte[i];
+                        hexData[i] = decryptedData[i];
 
                     return true;
                 }
