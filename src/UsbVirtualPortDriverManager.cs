@@ -60,7 +60,7 @@ namespace CaldeNex
       public bool CheckDriver()
       {
          string searchText = string.Format("USB\\VID_{0}&PID_{1}", this.vid, this.pid);
-         List<string> fileList = seachOEMInfFileNamesByText(searchText);
+         List<string> fileList = searchOEMInfFileNamesByText(searchText);
          if (fileList.Count > 0)
          {
             this.state = States.Installed;
@@ -217,7 +217,7 @@ namespace CaldeNex
 
       static bool removeOemInfFile(string deviceId)
       {
-         List<string> fileList = seachOEMInfFileNamesByText(deviceId);
+         List<string> fileList = searchOEMInfFileNamesByText(deviceId);
 
          if (fileList.Count > 0)
          {
@@ -237,7 +237,7 @@ namespace CaldeNex
          return false;
       }
 
-      static List<string> seachOEMInfFileNamesByText(string text)
+      static List<string> searchOEMInfFileNamesByText(string text)
       {
          List<string> fileNameList = new List<string>();
          string infFolder = Environment.GetEnvironmentVariable("SystemRoot") + "\\inf";
