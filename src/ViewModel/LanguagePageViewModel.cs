@@ -20,10 +20,10 @@ namespace CaldeNex.ViewModel
         /// </summary>
         private WizardViewModel _wizardWindow;
 
-        public LanguagePageViewModel(FirmwareUpdater firmwareUpdater, WizardViewModel wizardWindows)
+        public LanguagePageViewModel(FirmwareUpdater firmwareUpdater, WizardViewModel wizardWindow)
             : base(firmwareUpdater)
         {
-            _wizardWindow = wizardWindows;
+            _wizardWindow = wizardWindow;
         }
 
         public ReadOnlyCollection<OptionViewModel<Model.Language>> AvailableLanguages
@@ -44,10 +44,10 @@ namespace CaldeNex.ViewModel
             List<OptionViewModel<Model.Language>> availableLanguages = new List<OptionViewModel<Model.Language>>();
             OptionViewModel<Model.Language> englishOption = new OptionViewModel<Model.Language>("English", Model.Language.English);
             OptionViewModel<Model.Language> frenchOption = new OptionViewModel<Model.Language>("Français", Model.Language.French);
-            OptionViewModel<Model.Language> italyOption = new OptionViewModel<Model.Language>("Italiano", Model.Language.Italian);
+            OptionViewModel<Model.Language> italianOption = new OptionViewModel<Model.Language>("Italiano", Model.Language.Italian);
             availableLanguages.Add(englishOption);
             availableLanguages.Add(frenchOption);
-            availableLanguages.Add(italyOption);
+            availableLanguages.Add(italianOption);
 
             // The default follows the OS culture: Italian and French are matched by two-letter
             // code, and anything else falls back to English.
@@ -60,7 +60,7 @@ namespace CaldeNex.ViewModel
                 // Selection is set before the handlers are attached, so the initial choice does
                 // not trigger Language or title updates; the default is applied through
                 // SetDefaultLanguage instead.
-                italyOption.IsSelected = true; 
+                italianOption.IsSelected = true; 
             }
             else if (currentLanguage == "fr")
             {
