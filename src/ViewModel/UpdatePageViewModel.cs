@@ -321,7 +321,7 @@ namespace CaldeNex.ViewModel
                             // so data must end with a line feed or the index runs past the end.
                             while (RecordPointer + RecordLength < data.Length)
                             {
-                                while (data[RecordPointer + RecordLength] != (byte)10)
+                                while (data[RecordPointer + RecordLength] != 10)
                                 {
                                     RecordLength++;
                                 }
