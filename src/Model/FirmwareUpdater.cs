@@ -341,7 +341,7 @@ namespace CaldeNex.Model
             // The state change is then posted to that thread at ApplicationIdle priority, after
             // its pending work.
             Thread.Sleep(3000);
-            Action newActionInstance = new Action(() =>
+            Action markInstalled = new Action(() =>
             {
                 Console.WriteLine("Installazione completata");
                 this.Busy = false;
@@ -349,7 +349,7 @@ namespace CaldeNex.Model
             });
             Thread t = obj as Thread;
             Dispatcher d = System.Windows.Threading.Dispatcher.FromThread(t);
-            d.BeginInvoke(newActionInstance, DispatcherPriority.ApplicationIdle);
+            d.BeginInvoke(markInstalled, DispatcherPriority.ApplicationIdle);
 
         }
 
